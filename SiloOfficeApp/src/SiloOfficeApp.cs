@@ -21,7 +21,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 static class SiloOfficeApp
 {
-    const int Port = 8880;
+    internal const int Port = 8880;
 
     [DllImport("shell32.dll", SetLastError = false, PreserveSig = false)]
     static extern void SetCurrentProcessExplicitAppUserModelID(
@@ -232,9 +232,8 @@ public sealed class AppWindow : Form
                         a.State = CoreWebView2PermissionState.Allow;
             };
 
-            // The key is escaped so that a file name with spaces or '&' stays one query value. The
-            // port here must match Port in SiloOfficeApp.
-            view.Source = new Uri("http://127.0.0.1:8880" +
+            // The key is escaped so that a file name with spaces or '&' stays one query value.
+            view.Source = new Uri("http://127.0.0.1:" + SiloOfficeApp.Port +
                 "/apps/_host/app.html?app=" + Uri.EscapeDataString(key));
         }
         catch (Exception ex)
