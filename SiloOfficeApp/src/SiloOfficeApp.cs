@@ -61,7 +61,7 @@ static class SiloOfficeApp
     {
         try
         {
-            var r = (HttpWebRequest)WebRequest.Create(
+            var r = WebRequest.Create(
                 "http://127.0.0.1:" + Port + "/v1/health");
             // Each health check gives up after 1.5 s. Any exception, including a refused
             // connection, counts as the machine being down.
